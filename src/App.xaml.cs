@@ -60,9 +60,9 @@ namespace code
             try
             {
                 string errorMsg = e.ExceptionObject.Message + e.ExceptionObject.StackTrace;
-                // Double quotes become single quotes and line breaks become \n escapes, so the
-                // message stays inside the JavaScript string literal built below.
-                errorMsg = errorMsg.Replace('"', '\'').Replace("\r\n", "\\n");
+                // Double quotes become single quotes and line breaks, \r\n or \n alone, become \n escapes,
+                // so the message stays inside the JavaScript string literal built below.
+                errorMsg = errorMsg.Replace('"', '\'').Replace("\r\n", "\\n").Replace("\n", "\\n");
 
                 // Any failure while reporting is swallowed, so the error handler cannot raise a
                 // second exception.
