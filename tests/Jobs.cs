@@ -77,11 +77,11 @@ public class Jobs
     public void LabelsUnitOfTheMap() => Assert.Contains("总长：1852.08 公里", Run(World.Replace("World", "China"), Line));
 
     [Fact]
-    public void LabelsFailedMeasure()
+    public async Task LabelsFailedMeasure()
     {
         WebApplication server = Server.Create("--urls", "http://127.0.0.1:0");
         Plugin plugin = new Plugin(Start(server) + World);
-        server.StopAsync().Wait();
+        await server.StopAsync();
         Assert.Contains("量算失败", Run(plugin, Line));
     }
 

@@ -32,6 +32,7 @@ public class Plugin
         Plugin plugin = new Plugin(args.Length > 0 ? args[0] : "");
         for (string line = ""; line != null; line = Console.ReadLine())
             Console.Write(plugin.Input(line));
+        plugin.Run(plugin.app.OnExit);
     }
 
     // Answers the screen.

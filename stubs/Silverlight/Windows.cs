@@ -19,8 +19,9 @@ namespace System.Windows
 
         public static void LoadComponent(object component, Uri resourceLocator) => new XamlReader(component).Load(resourceLocator);
 
-        // The plug-in's side: it starts the app, and stops it on what escapes unhandled.
+        // The plug-in's side: it starts and closes the app, and stops it on what escapes unhandled.
         public void OnStartup(IDictionary<string, string> initParams) => Startup(this, new StartupEventArgs(initParams));
+        public void OnExit() => Exit(this, EventArgs.Empty);
         public bool OnUnhandledException(Exception e)
         {
             ApplicationUnhandledExceptionEventArgs args = new ApplicationUnhandledExceptionEventArgs(e);
