@@ -85,12 +85,11 @@ public class Plugin
     {
         if (o is Button)
             buttons.Add((Button)o);
+        map = o as Map ?? map;
         if (o is Panel)
             ((Panel)o).Children.ForEach(c => Show(c, before));
         else if (o is UserControl || o is Border)
             Show((o as UserControl)?.Content ?? ((Border)o).Child, before);
-        else if (o is Map)
-            map = (Map)o;
         else if (o != null)
             screen.AppendLine(before + o switch
             {
@@ -98,6 +97,7 @@ public class Plugin
                 TextBlock t => t.Name + " " + t.Text,
                 DrawnShape d => d.Geometry.GetType().Name + " of " + d.Geometry.Parts[0].Count + " points",
                 ScaleBar s => s.Name + " of " + s.Map.Name,
+                Map m => m.Name + " scale 1:" + (1 / m.Scale).ToString("0.0") + ", view " + m.ViewBounds,
                 _ => o.ToString()
             });
     }
