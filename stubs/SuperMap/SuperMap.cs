@@ -19,6 +19,7 @@ namespace SuperMap.Web.Core
     {
         public static readonly Point2D Empty = new Point2D(double.NaN, double.NaN);
 
+        [JsonIgnore]
         public bool IsEmpty => double.IsNaN(X);
 
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0:0.####},{1:0.####}", X, Y);
