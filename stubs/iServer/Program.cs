@@ -12,10 +12,10 @@ public static class Server
         app.MapGet("/iserver/services/{service}/rest/maps/{map}/{measure}.json", (string service, string map, string measure, string point2Ds) =>
         {
             JsonNode status = maps[service + "/" + map];
-            double[][] p = JsonNode.Parse(point2Ds).AsArray().Select(n => new[] { (double)n["x"], (double)n["y"] }).ToArray();
             bool area = measure == "area";
             if (status == null || !area && measure != "distance")
                 return Results.NotFound();
+            double[][] p = JsonNode.Parse(point2Ds).AsArray().Select(n => new[] { (double)n["x"], (double)n["y"] }).ToArray();
             if (p.Length < (area ? 3 : 2))
                 return Results.BadRequest();
             // The line's length, and the shoelace area of the ring, closed or not.
