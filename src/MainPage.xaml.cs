@@ -77,7 +77,7 @@ namespace code
             {
                 statusServer = new GetMapStatusService(this.url);
             }
-            // Hooked before any layer is added, so every added layer gets the Initialized handler.
+            // Hooked before any layer is added, so every added layer but a drawing's gets the Initialized handler.
             MyMap.Layers.CollectionChanged += new NotifyCollectionChangedEventHandler(Layers_CollectionChanged);
             statusServer.ProcessCompleted += new EventHandler<GetMapStatusEventArgs>(statusServer_ProcessCompleted);
             statusServer.ProcessAsync();
@@ -96,7 +96,8 @@ namespace code
                 foreach (object item in e.NewItems)
                 {
                     layer = item as Layer;
-                    layer.Initialized += new EventHandler<EventArgs>(layer_Initialized);
+                    if (!(layer is ElementsLayer))
+                        layer.Initialized += new EventHandler<EventArgs>(layer_Initialized);
                 }
             }
             else if (e.Action == NotifyCollectionChangedAction.Remove)

@@ -46,7 +46,7 @@ public class Jobs
     [Theory]
     [InlineData(World, "比例尺：1/10000.0", "坐标：50000,37500")]
     [InlineData("World,layersID=,scale=0,center=50000 37500,epsgCode=,tileSize=", "比例尺：1/50000.0", "坐标：50000,37500")]
-    [InlineData(China, "比例尺：1/330.7", "坐标：100,30")]
+    [InlineData(China, "比例尺：1/10000000.0", "坐标：100,30")]
     public void ShowsScaleAndCoordinates(string initParams, string scale, string coordinates)
     {
         string screen = Run(initParams, "move 400 300");
@@ -55,13 +55,13 @@ public class Jobs
     }
 
     [Fact]
-    public void ShowsFullExtent() => Assert.Contains("比例尺：1/472440.9", Run(World, "click overview"));
+    public void ShowsFullExtent() => Assert.Contains("比例尺：1/472440.9", Run(World, Line.Prepend("click overview").ToArray()));
 
     // To the next of the server's scales where they are enabled, else by a factor of 2.
     [Theory]
     [InlineData(World, "zoomin", "比例尺：1/5000.0")]
     [InlineData(World, "zoomout", "比例尺：1/50000.0")]
-    [InlineData(China, "zoomin", "比例尺：1/165.4")]
+    [InlineData(China, "zoomin", "比例尺：1/5000000.0")]
     public void Zooms(string initParams, string button, string scale) => Assert.Contains(scale, Run(initParams, "click " + button, "down 0 0", "up 0 0"));
 
     [Fact]

@@ -110,7 +110,7 @@ namespace SuperMap.Web.Mapping
             foreach (Layer layer in e.NewItems ?? new Layer[0])
             {
                 layer.Initialized += layer_Initialized;
-                layer.Initialize();
+                Deployment.Current.Dispatcher.BeginInvoke(layer.Initialize);
             }
         }
 
