@@ -56,8 +56,8 @@ namespace code
                     this.layersID = "[" + string.Join(",", s) + "]";
             }
             // Parsed with the browser's culture, so the decimal separator must match it. A null
-            // value gives 0, which lets the layer handler fall back to the server scale.
-            this.scale = Convert.ToDouble(scale,CultureInfo.CurrentCulture);
+            // or empty value gives 0, which lets the layer handler fall back to the server scale.
+            this.scale = string.IsNullOrEmpty(scale) ? 0 : Convert.ToDouble(scale,CultureInfo.CurrentCulture);
             if (!string.IsNullOrEmpty(center))
             {
                 // Expects "x y". A value with only one number throws on s[1].

@@ -45,7 +45,7 @@ public class Jobs
     // A configured scale wins, else the larger of the server's and the map's; centred on the configured point.
     [Theory]
     [InlineData(World, "比例尺：1/10000.0", "坐标：50000,37500")]
-    [InlineData("World,layersID=,scale=0,center=50000 37500,epsgCode=,tileSize=", "比例尺：1/50000.0", "坐标：50000,37500")]
+    [InlineData("World,layersID=,scale=,center=50000 37500,epsgCode=,tileSize=", "比例尺：1/50000.0", "坐标：50000,37500")]
     [InlineData(China, "比例尺：1/10000000.0", "坐标：100,30")]
     public void ShowsScaleAndCoordinates(string initParams, string scale, string coordinates)
     {
