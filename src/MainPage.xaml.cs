@@ -92,10 +92,8 @@ namespace code
         {
             if (e.Action == NotifyCollectionChangedAction.Add)
             {
-                Layer layer;
-                foreach (object item in e.NewItems)
+                foreach (Layer layer in e.NewItems)
                 {
-                    layer = item as Layer;
                     if (!(layer is ElementsLayer))
                         layer.Initialized += new EventHandler<EventArgs>(layer_Initialized);
                 }
@@ -236,7 +234,7 @@ namespace code
                     int count = geo.Parts[0].Count;
                     // For a polygon, the second-to-last point of the first part is used. A part of
                     // 5 points gives index 3.
-                    lastPosition = (e.Geometry as GeoRegion).Parts[0][count-2];
+                    lastPosition = geo.Parts[0][count-2];
                 }
                 el.AddChild(close, lastPosition);
                 Measure(e.Geometry);
@@ -377,10 +375,9 @@ namespace code
 
         private void delete_Click(object sender, RoutedEventArgs e)
         {
-            int count = MyMap.Layers.Count;
             // Stops above index 1, so the tile layer and the features layer stay and every later
             // layer is removed.
-            for (int i = count - 1; i > 1; i--)
+            for (int i = MyMap.Layers.Count - 1; i > 1; i--)
             {
                 MyMap.Layers.RemoveAt(i);
             }
