@@ -131,7 +131,6 @@ namespace code
                 // non-empty.
                 MyMap.Scales = e.Result.VisibleScales.ToArray();
             }
-            System.Json.JsonObject result = (System.Json.JsonObject)System.Json.JsonValue.Parse(e.OriginResult);
             if (wkid > 0)
             {
                 myLayer = new TiledDynamicRESTLayer()

@@ -1,7 +1,6 @@
-// Stand-in for the Silverlight 5 runtime (System.Windows.*, System.Json): what src/ and its XAML use, with no layout or rendering.
+// Stand-in for the Silverlight 5 runtime (System.Windows.*): what src/ and its XAML use, with no layout or rendering.
 using System.Globalization;
 using System.Reflection;
-using System.Text.Json.Nodes;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -366,17 +365,5 @@ namespace System.Windows.Browser
         public static HtmlWindow Window { get; } = new HtmlWindow();
 
         public static void RegisterScriptableObject(string scriptKey, object instance) => Window.SetProperty(scriptKey, instance);
-    }
-}
-
-namespace System.Json
-{
-    public class JsonValue
-    {
-        public static JsonValue Parse(string jsonString) => JsonNode.Parse(jsonString) is Text.Json.Nodes.JsonObject ? new JsonObject() : new JsonValue();
-    }
-
-    public class JsonObject : JsonValue
-    {
     }
 }

@@ -300,10 +300,10 @@ namespace SuperMap.Web.iServerJava6R
 
         public event EventHandler<GetMapStatusEventArgs> ProcessCompleted;
 
-        public void ProcessAsync() => Rest.Get(url, json => ProcessCompleted?.Invoke(this, new GetMapStatusEventArgs(Rest.Read<GetMapStatusResult>(json), json)), null);
+        public void ProcessAsync() => Rest.Get(url, json => ProcessCompleted?.Invoke(this, new GetMapStatusEventArgs(Rest.Read<GetMapStatusResult>(json))), null);
     }
 
-    public record GetMapStatusEventArgs(GetMapStatusResult Result, string OriginResult);
+    public record GetMapStatusEventArgs(GetMapStatusResult Result);
 
     public record GetMapStatusResult(double Scale, List<double> VisibleScales, bool VisibleScalesEnabled, Rectangle2D Bounds);
 
