@@ -45,7 +45,7 @@ namespace code
             InitializeComponent();
             centerP = Point2D.Empty;
             // Exposes the map to page script under the name MapControl.
-            System.Windows.Browser.HtmlPage.RegisterScriptableObject("MapControl", MyMap);
+            HtmlPage.RegisterScriptableObject("MapControl", MyMap);
             _tileSize = tileSize;
             this.url = url;
             if (!string.IsNullOrEmpty(layersID))
@@ -251,7 +251,7 @@ namespace code
             TextBlock tb = new TextBlock();
             container = new Border()
             {
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
+                HorizontalAlignment = HorizontalAlignment.Right,
                 VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(8, 0, 0, 0),
                 BorderBrush = new SolidColorBrush(Color.FromArgb(255, 233, 103, 103)),
