@@ -34,7 +34,7 @@ namespace code
         private Point2D centerP;
         private int wkid;
         private double layerScale;
-        private int _tileSize;
+        private int tileSize;
 
         /// <summary>
         /// Builds the map from the page's init values. The layers are added only after the map
@@ -46,7 +46,7 @@ namespace code
             centerP = Point2D.Empty;
             // Exposes the map to page script under the name MapControl.
             HtmlPage.RegisterScriptableObject("MapControl", MyMap);
-            _tileSize = tileSize;
+            this.tileSize = tileSize;
             this.url = url;
             if (!string.IsNullOrEmpty(layersID))
             {
@@ -135,7 +135,7 @@ namespace code
             {
                 myLayer = new TiledDynamicRESTLayer()
                 {
-                    TileSize = _tileSize,
+                    TileSize = tileSize,
                     Url = url,
                     CRS = new CoordinateReferenceSystem(wkid)
                 };
@@ -144,7 +144,7 @@ namespace code
             {
                 myLayer = new TiledDynamicRESTLayer()
                 {
-                    TileSize = _tileSize,
+                    TileSize = tileSize,
                     Url = url
                 };
             }
