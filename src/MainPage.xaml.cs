@@ -65,22 +65,22 @@ namespace code
                 centerP = new Point2D(Convert.ToDouble(s[0], CultureInfo.CurrentCulture), Convert.ToDouble(s[1], CultureInfo.CurrentCulture));
             }
 
-            GetMapStatusService statusServer;
+            GetMapStatusService statusService;
             // A positive EPSG code is sent to the status service and later set as the layer's
             // coordinate system. Otherwise the server's own is used.
             if (wkid > 0)
             {
-                statusServer = new GetMapStatusService(this.url,wkid);
+                statusService = new GetMapStatusService(this.url,wkid);
                 this.wkid = wkid;
             }
             else
             {
-                statusServer = new GetMapStatusService(this.url);
+                statusService = new GetMapStatusService(this.url);
             }
             // Hooked before any layer is added, so every added layer but a drawing's gets the Initialized handler.
             MyMap.Layers.CollectionChanged += new NotifyCollectionChangedEventHandler(Layers_CollectionChanged);
-            statusServer.ProcessCompleted += new EventHandler<GetMapStatusEventArgs>(statusServer_ProcessCompleted);
-            statusServer.ProcessAsync();
+            statusService.ProcessCompleted += new EventHandler<GetMapStatusEventArgs>(statusService_ProcessCompleted);
+            statusService.ProcessAsync();
 
             // The page must define a mapLoaded function, or the call fails on null. It runs before
             // the status reply, so the map has no layers yet.
@@ -123,7 +123,7 @@ namespace code
             }
         }
 
-        void statusServer_ProcessCompleted(object sender, GetMapStatusEventArgs e)
+        void statusService_ProcessCompleted(object sender, GetMapStatusEventArgs e)
         {
             if (e.Result.VisibleScalesEnabled && e.Result.VisibleScales.Count > 0)
             {
