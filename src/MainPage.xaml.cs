@@ -77,7 +77,7 @@ namespace code
             {
                 statusService = new GetMapStatusService(this.url);
             }
-            // Hooked before any layer is added, so every added layer but a drawing's gets the Initialized handler.
+            // Hooked before any layer is added, so every added layer gets the Initialized handler.
             MyMap.Layers.CollectionChanged += new NotifyCollectionChangedEventHandler(Layers_CollectionChanged);
             statusService.ProcessCompleted += new EventHandler<GetMapStatusEventArgs>(statusService_ProcessCompleted);
             statusService.ProcessAsync();
@@ -94,8 +94,7 @@ namespace code
             {
                 foreach (Layer layer in e.NewItems)
                 {
-                    if (!(layer is ElementsLayer))
-                        layer.Initialized += new EventHandler<EventArgs>(layer_Initialized);
+                    layer.Initialized += new EventHandler<EventArgs>(layer_Initialized);
                 }
             }
             else if (e.Action == NotifyCollectionChangedAction.Remove)
@@ -164,6 +163,8 @@ namespace code
             MyMap.MouseMove += new MouseEventHandler(MyMap_MouseMove);
             featuresLayer = new FeaturesLayer();
             MyMap.Layers.Add(featuresLayer);
+            // Only the status reply's layers set the first view, so a drawing's layer leaves the user's view alone.
+            MyMap.Layers.CollectionChanged -= new NotifyCollectionChangedEventHandler(Layers_CollectionChanged);
         }
 
         void MyMap_ViewBoundsChanged(object sender, ViewBoundsEventArgs e)

@@ -54,6 +54,7 @@ public class Jobs
         Assert.Contains(coordinates, screen);
     }
 
+    // Then a measure, whose layer must leave the view alone.
     [Fact]
     public void ShowsFullExtent() => Assert.Contains("比例尺：1/472440.9", Run(World, Line.Prepend("click overview").ToArray()));
 
